@@ -1,0 +1,56 @@
+using System;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Oblatix.ManicTime.Client.ActivityTimelines;
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Plugins;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarLoaderPluginConstants
+    {
+        public const string SourceTypeName = "ManicTime/ExchangeCalendar";
+        public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+    }
+        
+    [Plugin]
+    public class ExchangeCalendarPlugin
+    {
+        const string SourceTypeNameTranslation = "ManicTime.Plugin.ExchangeCalendar.Name";
+
+        public ExchangeCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            ExchangeCalendarDayViewLoader loader,
+            Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel,
+            ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
+        {
+            var timeLineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"))
+                .WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimeline(timeLineType);
+            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>("ManicTime/ExchangeCalendar",
+                () => new ExchangeCalendarTimeline(timeLineType, "ManicTime.Plugin.ExchangeCalendar.Name",
+                    "Exchange Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar",
+                () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar",
+                    () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"), 5)
+                .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
+                .WithIcon32Path("/Resources/Images/ExchangeCalendar.ico")
+                .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description")));
+            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+        }
+    }
+}
