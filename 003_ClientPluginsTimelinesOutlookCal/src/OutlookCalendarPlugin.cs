@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -20,6 +23,34 @@ public class OutlookCalendarPlugin
     public const string TimelineTypeName = SourceTypeName;
 
     #endregion
+
+    public OutlookCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        OutlookCalendarDayViewLoader loader,
+        Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(PluginNameKey))
+            .WithAllowMultipleInstances(true);
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory<OutlookCalendarTimeline>(TimelineTypeName,
+            () => new OutlookCalendarTimeline(timelineType, PluginNameKey,
+                "Outlook Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName,
+            () => new SingleGroupActivity());
+
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName,
+                () => translator.GetTranslation(PluginNameKey), 6)
+            .WithHelpTopic(WebTopics.HelpAddOutlookTimeline)
+            .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Description")));
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator

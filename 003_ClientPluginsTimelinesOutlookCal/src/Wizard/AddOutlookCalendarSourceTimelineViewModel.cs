@@ -186,8 +186,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             OutlookCalendarTimeline newTimeline;
             if (State.EditedTimeline == null)
             {
-                newTimeline = (OutlookCalendarTimeline)_timelineFactory.Create(Importer.ImporterName, Importer.ImporterName);
-                newTimeline.SourceTypeName = Importer.ImporterName;
+                newTimeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
+                newTimeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
             }
             else newTimeline = (OutlookCalendarTimeline)State.EditedTimeline;
             newTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Outlook calendar"];

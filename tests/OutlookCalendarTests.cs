@@ -1,0 +1,69 @@
+using ClientPlugins.Timelines.OutlookCalendar;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Xunit;
+
+public class OutlookCalendarTests
+{
+    [Fact]
+    public void LoadingThePartRegistersItsTimelineAndSourceType()
+    {
+        var host = new PluginHost(Path.GetTempPath());
+        host.Load(typeof(OutlookCalendarPlugin).Assembly);
+        var registry = host.Registry;
+
+        Assert.Equal("Outlook calendar", Assert.Single(registry.TimelineTypes).GetDefaultDisplayName());
+        Assert.Equal(OutlookCalendarPlugin.SourceTypeName, Assert.Single(registry.SourceTypes).Name);
+        Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[OutlookCalendarPlugin.SourceTypeName]);
+        Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName]);
+        Assert.True(registry.AddTimelineViewModelFactories.ContainsKey(OutlookCalendarPlugin.SourceTypeName));
+        var timeline = Assert.IsType<OutlookCalendarTimeline>(registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName));
+        Assert.True(timeline.UseCategories);
+        Assert.Empty(timeline.OutlookCalendars);
+    }
+
+    [Fact]
+    public void DayViewLoaderHandsTheImportErrorToOnLoadComplete()
+    {
+        var host = new PluginHost(Path.GetTempPath());
+        host.Load(typeof(OutlookCalendarPlugin).Assembly);
+        var timeline = host.Registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
+
+        host.Registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName].BeginLoad(new() { [timeline] = null },
+            new DateTime(2026, 12, 15), new DateTime(2026, 12, 16), (results, error) => done.TrySetResult((results, error)));
+
+        var (results, error) = done.Task.Result;
+        Assert.NotNull(error);
+        Assert.Null(results[timeline]);
+    }
+
+    [Fact]
+    public void GroupsFollowTheFirstPartOfTheCategoryAndFallBackToTheDefault()
+    {
+        var groups = new OutlookGroups();
+        Assert.ThrowsAny<Exception>(() => groups.GetGroup("Work"));
+
+        var work = new Group { DisplayName = "Work" };
+        var first = new Group { DisplayName = "Calendar" };
+        var second = new Group { DisplayName = "Other calendar" };
+        groups.Add(work);
+        groups.SetDefaultGroup(first);
+        groups.SetDefaultGroup(second);
+
+        Assert.DoesNotContain(first, groups);
+        Assert.Same(second, groups.GetGroup(null));
+        Assert.Same(second, groups.GetGroup("Private"));
+        Assert.Same(work, groups.GetGroup("Work: meetings"));
+        Assert.Same(second, groups.GetGroup("Private: Work"));
+    }
+
+    [Fact]
+    public void OutlookColoursMapToRgbAndAnUnknownColourThrows()
+    {
+        Assert.Equal(0xEEBEBE, OutlookGroups.MapOutlookColorToColor(1));
+        Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
+    }
+}
