@@ -1,8 +1,5 @@
 using ClientPlugins.Timelines.OutlookCalendar;
-using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Timelines;
 using Xunit;
 
 public class OutlookCalendarTests
@@ -10,9 +7,7 @@ public class OutlookCalendarTests
     [Fact]
     public void LoadingThePartRegistersItsTimelineAndSourceType()
     {
-        var host = new PluginHost(Path.GetTempPath());
-        host.Load(typeof(OutlookCalendarPlugin).Assembly);
-        var registry = host.Registry;
+        var registry = Parts.Load(typeof(OutlookCalendarPlugin).Assembly).Registry;
 
         Assert.Equal("Outlook calendar", Assert.Single(registry.TimelineTypes).GetDefaultDisplayName());
         Assert.Equal(OutlookCalendarPlugin.SourceTypeName, Assert.Single(registry.SourceTypes).Name);
@@ -27,17 +22,13 @@ public class OutlookCalendarTests
     [Fact]
     public void DayViewLoaderHandsTheImportErrorToOnLoadComplete()
     {
-        var host = new PluginHost(Path.GetTempPath());
-        host.Load(typeof(OutlookCalendarPlugin).Assembly);
-        var timeline = host.Registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
+        var host = Parts.Load(typeof(OutlookCalendarPlugin).Assembly);
+        var timeline = host.Timeline(OutlookCalendarPlugin.TimelineTypeName, new());
 
-        host.Registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName].BeginLoad(new() { [timeline] = null },
-            new DateTime(2026, 12, 15), new DateTime(2026, 12, 16), (results, error) => done.TrySetResult((results, error)));
+        var (activities, error) = host.Day(timeline, new DateTime(2026, 12, 15));
 
-        var (results, error) = done.Task.Result;
         Assert.NotNull(error);
-        Assert.Null(results[timeline]);
+        Assert.Null(activities);
     }
 
     [Fact]

@@ -1,18 +1,12 @@
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Views.Timeline;
-using Finkit.ManicTime.Common.Extensions;
-using Finkit.ManicTime.Common.Servers.Data.Fts;
-using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Common.Security;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Extensions;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Identity.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,28 +40,29 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Group> createGroup = () => timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> createActivity = () => timelineEntityFactory.Create<Activity>(timeline);
 
-            var results = new List<Activity>();
-
-            var calendarList = office365CalenderService.GetCalendarList(credentials);
-
-            foreach (var calendar in calendarList)
+            var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeCalendarTimeline.AccessToken != null)
             {
-                var availability = office365CalenderService.GetCalendarAvailability(calendar.Id, credentials, startDate.FromOffice365DateTimeString().TrimToStartOfDay(), endDate.FromOffice365DateTimeString().TrimToStartOfDay(), $@"{globalAppSettings.Application.TemporaryFolder}\graph");
-
-                foreach (var availabilityItem in availability.Value)
-                {
-                    var activity = createActivity();
-                    activity.Name = availabilityItem.Status.ToString();
-                    activity.Group = createGroup();
-                    activity.StartTime = availabilityItem.DateTime.ToString().FromOffice365DateTimeString();
-                    activity.EndTime = availabilityItem.DateTime.ToString().FromOffice365DateTimeString();
-                    results.Add(activity);
-                }
+                credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
             }
 
-            foreach (var orderedActivity in results.OrderBy(a => a.EndTime))
+            for (var day = endDate; day >= startDate; day--)
             {
-                yield return orderedActivity;
+                var events = ExchangeCalendarImporter.GetEvents(
+                    exchangeCalendarTimeline,
+                    createGroup,
+                    createActivity,
+                    day.AsStartDateTime(dayStartShift),
+                    day.AsEndDateTime(dayStartShift),
+                    office365CalenderService,
+                    iIpe.Decrypt,
+                    dayStartShift);
+
+                foreach (var orderedActivity in events.OrderByDescending(a => a.EndTime))
+                {
+                    yield return orderedActivity;
+                }
             }
         }
         #endregion

@@ -1,21 +1,15 @@
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common.Extensions;
+using Finkit.ManicTime.Common.Security;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Common.Servers.Data.Fts;
-using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Extensions;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
-using Microsoft.Identity.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Plugins.Groups;
-using Microsoft.Extensions.DependencyInjection;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -47,38 +41,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 foreach (var timeline in timelinesWithTimestamps.Keys.Select(t => t))
                 {
-                    var searchResults = new DayViewLoadResult(new Activity[]
+                    try
                     {
-                    }, [], null);
-
-                    foreach (var calendar in office365CalenderService.GetCalendarList(credentials))
-                    {
-                        var availability = office365CalenderService.GetCalendarAvailability(calendar.Id, credentials, fromLocalTime.ToString().FromOffice365DateTimeString().TrimToStartOfDay(), toLocalTime.ToString().FromOffice365DateTimeString().TrimToStartOfDay(), $@"{globalAppSettings.Application.TemporaryFolder}\graph");
-
-                        foreach (var availabilityItem in availability.Value)
+                        var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeCalendarTimeline.AccessToken != null)
                         {
-                            DateTimeOffset startTime = availabilityItem.DateTime.ToString().FromOffice365DateTimeString().TrimToStartOfDay();
-                            DateTimeOffset endTime = startTime.AddDays(1);
-
-                            var activities = new List<Activity>();
-
-                            while (startTime <= endTime)
-                            {
-                                var activity = timelineEntityFactory.Create<Activity>(timeline);
-                                activity.Name = availabilityItem.Status.ToString();
-                                activity.Group = timelineEntityFactory.Create<Group>(timeline);
-                                activity.StartTime = startTime;
-                                activity.EndTime = endTime;
-                                activities.Add(activity);
-                              
-                                startTime = startTime.AddMinutes(30);
-                            }
-
-                            searchResults = new DayViewLoadResult([.. activities], [], null);
+                            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
                         }
-                    }
 
-                    onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>() { { timeline, searchResults } }, null);
+                        var activities = ExchangeCalendarImporter.GetEvents(
+                            exchangeCalendarTimeline,
+                            () => timelineEntityFactory.Create<Group>(timeline),
+                            () => timelineEntityFactory.Create<Activity>(timeline),
+                            fromLocalTime,
+                            toLocalTime,
+                            office365CalenderService,
+                            iIpe.Decrypt,
+                            globalAppSettings.GetSnapshot().GetDayStartShift());
+
+                        onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>() { { timeline, new DayViewLoadResult(activities, [], null) } }, null);
+                    }
+                    catch (Exception e)
+                    {
+                        ApplicationLog.WriteError(e);
+                        onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>() { { timeline, null } }, e);
+                    }
                 }
             });
         }

@@ -163,6 +163,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (calendarItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToClockLocalTime())
                     continue;
 
+                if (!calendarItem.IsAllDayEvent && (calendarItem.Start.ToClockLocalTime() >= to || calendarItem.End.ToClockLocalTime() <= from))
+                    continue;
+
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.ItemId.Id;
                 

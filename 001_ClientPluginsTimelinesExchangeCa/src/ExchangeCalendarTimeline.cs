@@ -6,6 +6,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
 {
+	public const string AccessTokenAuthentication = nameof(AccessTokenAuthentication);
+	public const string RefreshTokenAuthentication = nameof(RefreshTokenAuthentication);
+
 	public int Color
 	{
 		get => GetPropertyValueOrDefault<int>(nameof(Color));

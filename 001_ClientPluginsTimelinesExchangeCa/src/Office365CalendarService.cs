@@ -129,7 +129,7 @@ public class Office365CalendarService
       if (mGlobCredentials.SerializedTokenCache is null)
         await mAuthentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
       else
-        await mAuthentication.RefreshTokenSilentlyAsync(force: false, cancellationToken)
+        await mAuthentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken)
             .ConfigureAwait(false);
 
       // Save access token and valid-until-local if credentials changed.

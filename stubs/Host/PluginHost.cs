@@ -47,7 +47,8 @@ namespace Finkit.ManicTime.Client
                 .AddSingleton(MessageClient);
             Type[] types;
             try { types = assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); } // WPF views do not load under Mono
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            types = types.Where(Loads).ToArray(); // WPF views do not load under Mono
 
             var hostServices = services.BuildServiceProvider();
             foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
@@ -64,6 +65,12 @@ namespace Finkit.ManicTime.Client
                         : ActivatorUtilities.GetServiceOrCreateInstance(provider, p.ParameterType));
                 return constructor.Invoke(arguments.ToArray());
             }).ToList();
+        }
+
+        private static bool Loads(Type type)
+        {
+            try { return typeof(object).IsAssignableFrom(type); }
+            catch (TypeLoadException) { return false; }
         }
 
         private static Func<T> Factory<T>(IServiceProvider provider) => () => ActivatorUtilities.GetServiceOrCreateInstance<T>(provider);

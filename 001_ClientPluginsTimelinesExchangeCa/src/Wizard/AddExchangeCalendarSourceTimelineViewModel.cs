@@ -1,10 +1,8 @@
-using ClientPlugins.Timelines.ExchangeCalendar.Config;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Security;
-using Finkit.ManicTime.Common.WebTopics;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Office365Calendar;
@@ -14,7 +12,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Finkit.ManicTime.Client.Interfrastructure.Views;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -309,8 +306,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (ExchangeCalendarTimeline)timelineFactory.Create(nameof(ExchangeCalendarTimeline), nameof(ExchangeCalendarTimeline));
-                    timeline.SourceTypeName = nameof(ExchangeCalendarTimeline);
+                    timeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                 {
