@@ -1,7 +1,10 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -13,6 +16,34 @@ public class GoogleCalendarPlugin
     public const string SourceTypeName = "ManicTime/GoogleCalendar";
 
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+
+    public GoogleCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        GoogleCalendarDayViewLoader loader,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+    {
+        var labels = new TranslationLabels { Translator = translator };
+        var timelineFactory = new TimelineFactory
+        {
+            TimelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, labels.GetFirstLabel).WithAllowMultipleInstances(true)
+        };
+
+        timelineTypeRegistry.RegisterTimeline(timelineFactory.TimelineType);
+        timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(TimelineTypeName, timelineFactory.CreateTimeline);
+        timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName,
+            DelegateCache.SingleGroupFactory ??= DelegateCache.Instance.CreateSingleGroupActivity);
+
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, labels.GetFirstLabel, 7)
+            .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
+            .WithGetDescription(labels.GetSecondLabel));
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+    }
 
     [Serializable]
     private sealed class DelegateCache

@@ -167,7 +167,7 @@ namespace Finkit.ManicTime.Common.Localization
             ["ManicTime.Plugin.ExchangeCalendar.Name"] = "Exchange calendar",
             ["ManicTime.Plugin.ExchangeCalendar.Description"] = "Appointments from an Exchange or Office 365 calendar",
             ["ManicTime.Plugin.GoogleCalendar.Name"] = "Google Calendar",
-            ["ManicTime.Plugin.GoogleCalendar.Description"] = "Events from Google Calendar",
+            ["ManicTime.Plugin.GoogleCalendar.ImportCalendars.Title"] = "Events from Google Calendar calendars",
             ["ManicTime.Plugin.OutlookCalendar.Name"] = "Outlook calendar",
             ["ManicTime.Plugin.OutlookCalendar.Description"] = "Appointments from the Outlook program's calendars",
             ["Client.AddGoogleCalendarTimeline"] = "Google Calendar",

@@ -174,10 +174,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         if (State.EditedTimeline == null) {
             if (this.credential == null)
                 return false;
-            googleCalendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create("Client.GoogleCalendarTimeline", "GoogleCalendar");
+            googleCalendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "GoogleCalendar");
             googleCalendarTimeline.TimelineKey = this.timelineKey;
             googleCalendarTimeline.SourceAddress = "";
-            googleCalendarTimeline.SourceTypeName = "Client.GoogleCalendarTimeline";
+            googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
         }
         else {
             googleCalendarTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
