@@ -23,7 +23,7 @@ public class ExchangeCalendarTests
         Assert.Equal(ExchangeCalendarLoaderPluginConstants.SourceTypeName, Assert.Single(registry.SourceTypes).Name);
         Assert.IsType<ExchangeCalendarActivityFetcher>(registry.ActivityFetchers[TypeName]);
         Assert.IsType<ExchangeCalendarDayViewLoader>(registry.DayViewLoaders[TypeName]);
-        Assert.True(registry.AddTimelineViewModelFactories.ContainsKey(TypeName));
+        Assert.IsType<ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[TypeName]());
         Assert.IsType<ExchangeCalendarTimeline>(registry.Create(TypeName, TypeName));
     }
 

@@ -34,7 +34,7 @@ public class GoogleCalendarTests
         Assert.NotEmpty(sourceType.GetDescription());
         Assert.IsType<GoogleCalendarActivityFetcher>(registry.ActivityFetchers[TypeName]);
         Assert.IsType<GoogleCalendarDayViewLoader>(registry.DayViewLoaders[TypeName]);
-        Assert.True(registry.AddTimelineViewModelFactories.ContainsKey(TypeName));
+        Assert.IsType<ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>(registry.AddTimelineViewModelFactories[TypeName]());
         Assert.Equal("Google Calendar", Assert.IsType<GoogleCalendarTimeline>(registry.Create(TypeName, TypeName)).GenericTypeName);
     }
 

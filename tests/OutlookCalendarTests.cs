@@ -13,7 +13,7 @@ public class OutlookCalendarTests
         Assert.Equal(OutlookCalendarPlugin.SourceTypeName, Assert.Single(registry.SourceTypes).Name);
         Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[OutlookCalendarPlugin.SourceTypeName]);
         Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName]);
-        Assert.True(registry.AddTimelineViewModelFactories.ContainsKey(OutlookCalendarPlugin.SourceTypeName));
+        Assert.IsType<ClientPlugins.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[OutlookCalendarPlugin.SourceTypeName]());
         var timeline = Assert.IsType<OutlookCalendarTimeline>(registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName));
         Assert.True(timeline.UseCategories);
         Assert.Empty(timeline.OutlookCalendars);
