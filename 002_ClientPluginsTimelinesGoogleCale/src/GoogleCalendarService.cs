@@ -33,13 +33,13 @@ public class GoogleCalendarService(string contentDir)
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
-        var calendars = await GetAll<Calendar>(await GetAccessToken(timelineKey), $"{ApiUrl}/users/me/calendarList?");
+        var calendars = await GetCalendars(await GetAccessToken(timelineKey));
         return calendars.Select(c => new GoogleCalendarListItem
         {
             Id = c.Id,
             Summary = c.Summary,
             Description = c.Description,
-            BackgroundColor = new SolidColorBrush(ClientColorHelper.FromArgb(ColorHelper.ToArgb(c.BackgroundColor ?? "#9fc6e7"))),
+            BackgroundColor = new SolidColorBrush(ClientColorHelper.FromArgb(ColorHelper.ToArgb(c.Color))),
         }).ToArray();
     }
 
@@ -48,8 +48,7 @@ public class GoogleCalendarService(string contentDir)
     {
         var accessToken = await GetAccessToken(timelineKey);
         var groups = new List<CalendarEventGroup>();
-        foreach (var calendar in (await GetAll<Calendar>(accessToken, $"{ApiUrl}/users/me/calendarList?"))
-                     .Where(c => calendarIds == null || calendarIds.Contains(c.Id)))
+        foreach (var calendar in (await GetCalendars(accessToken)).Where(c => calendarIds == null || calendarIds.Contains(c.Id)))
         {
             var events = await GetAll<Event>(accessToken, $"{ApiUrl}/calendars/{Uri.EscapeDataString(calendar.Id)}/events?singleEvents=true" +
                 $"&timeMin={Uri.EscapeDataString(new DateTimeOffset(from).ToString("o"))}&timeMax={Uri.EscapeDataString(new DateTimeOffset(to).ToString("o"))}&");
@@ -57,7 +56,7 @@ public class GoogleCalendarService(string contentDir)
             {
                 Id = calendar.Id,
                 Title = calendar.Summary,
-                Color = ColorHelper.ToRgb(calendar.BackgroundColor ?? "#9fc6e7"),
+                Color = ColorHelper.ToRgb(calendar.Color),
                 CalendarEvents = events.Select(e => new CalendarEvent
                 {
                     Id = e.Id,
@@ -80,6 +79,8 @@ public class GoogleCalendarService(string contentDir)
         var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer { ClientSecrets = Secrets, Scopes = Scopes, DataStore = tokenStore });
         return await new UserCredential(flow, timelineKey, token).GetAccessTokenForRequestAsync();
     }
+
+    private static Task<List<Calendar>> GetCalendars(string accessToken) => GetAll<Calendar>(accessToken, $"{ApiUrl}/users/me/calendarList?");
 
     private static async Task<List<T>> GetAll<T>(string accessToken, string url)
     {
@@ -112,6 +113,9 @@ public class GoogleCalendarService(string contentDir)
         public string Summary { get; set; }
         public string Description { get; set; }
         public string BackgroundColor { get; set; }
+
+        /// <summary>The calendar's colour, "#RRGGBB"; Google's default where it has none.</summary>
+        public string Color => BackgroundColor ?? "#9fc6e7";
     }
 
     private class Event
