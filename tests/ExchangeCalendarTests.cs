@@ -19,12 +19,8 @@ public class ExchangeCalendarTests
     {
         var registry = Parts.Load(typeof(ExchangeCalendarPlugin).Assembly).Registry;
 
-        Assert.Equal("Exchange calendar", Assert.Single(registry.TimelineTypes).GetDefaultDisplayName());
-        Assert.Equal(ExchangeCalendarLoaderPluginConstants.SourceTypeName, Assert.Single(registry.SourceTypes).Name);
-        Assert.IsType<ExchangeCalendarActivityFetcher>(registry.ActivityFetchers[TypeName]);
-        Assert.IsType<ExchangeCalendarDayViewLoader>(registry.DayViewLoaders[TypeName]);
-        Assert.IsType<ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[TypeName]());
-        Assert.IsType<ExchangeCalendarTimeline>(registry.Create(TypeName, TypeName));
+        Parts.AssertRegistered<ExchangeCalendarTimeline, ExchangeCalendarActivityFetcher, ExchangeCalendarDayViewLoader,
+            ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel>(registry, TypeName, "Exchange calendar");
     }
 
     [Fact]

@@ -28,14 +28,10 @@ public class GoogleCalendarTests
     {
         var registry = Parts.Load(typeof(GoogleCalendarPlugin).Assembly).Registry;
 
-        Assert.Equal("Google Calendar", Assert.Single(registry.TimelineTypes).GetDefaultDisplayName());
-        var sourceType = Assert.Single(registry.SourceTypes);
-        Assert.Equal(GoogleCalendarPlugin.SourceTypeName, sourceType.Name);
-        Assert.NotEmpty(sourceType.GetDescription());
-        Assert.IsType<GoogleCalendarActivityFetcher>(registry.ActivityFetchers[TypeName]);
-        Assert.IsType<GoogleCalendarDayViewLoader>(registry.DayViewLoaders[TypeName]);
-        Assert.IsType<ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>(registry.AddTimelineViewModelFactories[TypeName]());
-        Assert.Equal("Google Calendar", Assert.IsType<GoogleCalendarTimeline>(registry.Create(TypeName, TypeName)).GenericTypeName);
+        var timeline = Parts.AssertRegistered<GoogleCalendarTimeline, GoogleCalendarActivityFetcher, GoogleCalendarDayViewLoader,
+            ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>(registry, TypeName, "Google Calendar");
+        Assert.Equal("Google Calendar", timeline.GenericTypeName);
+        Assert.NotEmpty(registry.SourceTypes.Single().GetDescription());
     }
 
     [Fact]

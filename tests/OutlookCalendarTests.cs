@@ -9,12 +9,8 @@ public class OutlookCalendarTests
     {
         var registry = Parts.Load(typeof(OutlookCalendarPlugin).Assembly).Registry;
 
-        Assert.Equal("Outlook calendar", Assert.Single(registry.TimelineTypes).GetDefaultDisplayName());
-        Assert.Equal(OutlookCalendarPlugin.SourceTypeName, Assert.Single(registry.SourceTypes).Name);
-        Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[OutlookCalendarPlugin.SourceTypeName]);
-        Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName]);
-        Assert.IsType<ClientPlugins.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[OutlookCalendarPlugin.SourceTypeName]());
-        var timeline = Assert.IsType<OutlookCalendarTimeline>(registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName));
+        var timeline = Parts.AssertRegistered<OutlookCalendarTimeline, OutlookCalendarActivityFetcher, OutlookCalendarDayViewLoader,
+            ClientPlugins.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineViewModel>(registry, OutlookCalendarPlugin.TimelineTypeName, "Outlook calendar");
         Assert.True(timeline.UseCategories);
         Assert.Empty(timeline.OutlookCalendars);
     }

@@ -2,6 +2,7 @@ using System.Reflection;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
+using Xunit;
 
 /// <summary>Loads a part through PluginHost, with CalendarCloud started and the parts pointed at it.</summary>
 public static class Parts
@@ -21,6 +22,20 @@ public static class Parts
         var host = new PluginHost(contentDir ?? Path.GetTempPath());
         host.Load(part);
         return host;
+    }
+
+    /// <summary>
+    /// Asserts that a loaded part registered its one timeline and source type under typeName, with its fetcher,
+    /// loader and wizard model, and returns a timeline made by its registered factory.
+    /// </summary>
+    public static TTimeline AssertRegistered<TTimeline, TFetcher, TLoader, TViewModel>(PluginRegistry registry, string typeName, string displayName)
+    {
+        Assert.Equal(displayName, Assert.Single(registry.TimelineTypes).GetDefaultDisplayName());
+        Assert.Equal(typeName, Assert.Single(registry.SourceTypes).Name);
+        Assert.IsType<TFetcher>(registry.ActivityFetchers[typeName]);
+        Assert.IsType<TLoader>(registry.DayViewLoaders[typeName]);
+        Assert.IsType<TViewModel>(registry.AddTimelineViewModelFactories[typeName]());
+        return Assert.IsType<TTimeline>(registry.Create(typeName, typeName));
     }
 
     public static Timeline Timeline(this PluginHost host, string timelineTypeName, Dictionary<string, object> properties)
