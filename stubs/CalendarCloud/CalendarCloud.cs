@@ -24,8 +24,8 @@ public class CalendarCloud : IDisposable
     public static void Main(string[] args)
     {
         using var cloud = new CalendarCloud(args.Length > 0 ? args[0] : "calendars.json", args.Length > 1 ? int.Parse(args[1]) : 0);
-        Console.WriteLine($"serving on {cloud.Url}, Enter stops");
-        Console.ReadLine();
+        Console.WriteLine($"serving on {cloud.Url}, Ctrl+C or kill stops");
+        Thread.Sleep(Timeout.Infinite);
     }
 
     public CalendarCloud(string dataFile, int port = 0)
