@@ -32,6 +32,12 @@ public class GoogleCalendarTests
             ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>(registry, TypeName, "Google Calendar");
         Assert.Equal("Google Calendar", timeline.GenericTypeName);
         Assert.NotEmpty(registry.SourceTypes.Single().GetDescription());
+
+        var wizard = (ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel)registry.AddTimelineViewModelFactories[TypeName]();
+        var changed = new List<string>();
+        wizard.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        wizard.ConnectionStatusVisible = true;
+        Assert.Contains(nameof(wizard.ConnectionStatusVisible), changed);
     }
 
     [Fact]

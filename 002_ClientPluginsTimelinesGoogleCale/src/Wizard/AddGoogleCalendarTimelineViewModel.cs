@@ -60,6 +60,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         set {
             if (connectionStatusVisible == value) return;
             connectionStatusVisible = value;
+            OnPropertyChanged(nameof(ConnectionStatusVisible));
             OnPropertyChanged(nameof(ConnectionSuccessful));
             OnPropertyChanged(nameof(Error));
         }
