@@ -72,8 +72,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                 }
 
-                // get all items for timelines period from selected calendars
-                string restrict = "[Sensitivity] != 3 and ([Start] < '" + to.ToString("MM/dd/yyyy HH':'mm") + "' AND [End] > '" + from.ToString("MM/dd/yyyy HH':'mm") + "')";
+                // get all items for timelines period from selected calendars; Outlook reads the dates in the regional short date and time format
+                string restrict = "[Sensitivity] != 3 and ([Start] < '" + to.ToString("g") + "' AND [End] > '" + from.ToString("g") + "')";
 
                 foreach (var selectedCalendar in outlookCalendars)
                 {

@@ -192,10 +192,10 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             else newTimeline = (OutlookCalendarTimeline)State.EditedTimeline;
             newTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Outlook calendar"];
             newTimeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 300 : int.Parse(UpdateInterval));
+            newTimeline.UseCategories = UseCategories;
+            newTimeline.OutlookCalendars = selectedCalendars;
             if (State.EditedTimeline == null)
             {
-                newTimeline.UseCategories = UseCategories;
-                newTimeline.OutlookCalendars = selectedCalendars;
                 newTimeline.SourceAddress = "";
 
                 OutlookCalendarImporter.GetEvents(selectedCalendars, UseCategories,
