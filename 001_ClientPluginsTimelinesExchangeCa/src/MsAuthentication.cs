@@ -84,6 +84,7 @@ public class Office365Authentication
 		catch (Exception exception)
 		{
 			ApplicationLog.WriteError(exception);
+			throw;
 		}
 	}
 
