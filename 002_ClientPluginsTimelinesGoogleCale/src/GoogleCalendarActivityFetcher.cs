@@ -36,8 +36,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     () => timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
                     () => timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift));
+                    day.AsStartDateTime(dayStartShift),
+                    day.AsEndDateTime(dayStartShift));
 
                 foreach (var e in events.OrderByDescending(a => a.EndTime))
                 {

@@ -33,9 +33,7 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
 
         var calendarEventGroups = this._googleCalendarService
             .GetCalendarEvents(timelineKey, context.FromDate, context.ToDate, calendarIds).Result;
-        var activities = calendarEventGroups.SelectMany(new Func<CalendarEventGroup, IEnumerable<Activity>>(
-                context.CreateActivities)
-        );
+        var activities = calendarEventGroups.SelectMany(context.CreateActivities);
 
         return activities.ToArray();
     }
@@ -54,17 +52,17 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
 
         internal IEnumerable<Activity> CreateActivities(CalendarEventGroup a)
         {
-            var val = new GroupContext();
-            val.Parent = this;
-            val.DayStart = this.Importer._globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
-            val.Group = this.CreateGroup.Invoke();
-            val.Group.DisplayName = a.Title;
-            val.Group.DisplayKey = val.Group.DisplayName;
-            ((TimelineEntity)val.Group).SourceId = a.Id;
-            val.Group.Color = a.Color;
+            var groupContext = new GroupContext();
+            groupContext.Parent = this;
+            groupContext.DayStart = this.Importer._globalAppSettings.GetSnapshot().GetDayStartShift();
+            groupContext.Group = this.CreateGroup();
+            groupContext.Group.DisplayName = a.Title;
+            groupContext.Group.DisplayKey = groupContext.Group.DisplayName;
+            groupContext.Group.SourceId = a.Id;
+            groupContext.Group.Color = a.Color;
 
-            return a.CalendarEvents.Where<ManicTime.GoogleCalendar.CalendarEvent>(val.IsInRange)
-                .Select<ManicTime.GoogleCalendar.CalendarEvent, Activity>(val.BuildActivity);
+            return a.CalendarEvents.Where(groupContext.IsInRange)
+                .Select(groupContext.BuildActivity);
         }
     }
 
@@ -76,41 +74,41 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
 
         public ImportContext Parent;
 
-        internal bool IsInRange(ManicTime.GoogleCalendar.CalendarEvent a)
+        internal bool IsInRange(CalendarEvent a)
         {
             return !a.IsAllDay ||
-                   (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) <= Parent.FromDate.AsStartDate((TimeSpan)DayStart) &&
-                    DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >= Parent.ToDate.AsStartDate((TimeSpan)DayStart));
+                   (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) <= Parent.FromDate.AsStartDate(DayStart) &&
+                    DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >= Parent.ToDate.AsStartDate(DayStart));
         }
 
-        internal Activity BuildActivity(ManicTime.GoogleCalendar.CalendarEvent a)
+        internal Activity BuildActivity(CalendarEvent a)
         {
-            var val = Parent.CreateActivity.Invoke();
-            ((TimelineEntity)val).SourceId = Group.GroupId + "-" + a.Id;
-            val.DisplayName = a.Summary +
+            var activity = Parent.CreateActivity();
+            activity.SourceId = Group.GroupId + "-" + a.Id;
+            activity.DisplayName = a.Summary +
                               (string.IsNullOrEmpty(a.Location) ? "" : string.Format(" ({0})", a.Location));
             string description = a.Description;
-            val.Group = Group;
+            activity.Group = Group;
             if (a.IsAllDay)
             {
-                val.IsActive = false;
-                val.StartTime = (DateTimeOffset)Parent.FromDate;
-                val.EndTime = (DateTimeOffset)Parent.ToDate;
+                activity.IsActive = false;
+                activity.StartTime = Parent.FromDate;
+                activity.EndTime = Parent.ToDate;
             }
             else
             {
-                val.StartTime = (DateTimeOffset)((Parent.FromDate > a.StartTime.DateTime)
+                activity.StartTime = (Parent.FromDate > a.StartTime.DateTime)
                     ? Parent.FromDate
-                    : a.StartTime.DateTime);
-                val.EndTime = (DateTimeOffset)((Parent.ToDate < a.EndTime.DateTime)
+                    : a.StartTime.DateTime;
+                activity.EndTime = (Parent.ToDate < a.EndTime.DateTime)
                     ? Parent.ToDate
-                    : a.EndTime.DateTime);
+                    : a.EndTime.DateTime;
             }
 
-            val.DetailsDescription = val.DisplayName.GetPluginDetailsDescription(description);
-            val.TooltipDescription = val.DisplayName.GetPluginTooltipDescription(description);
+            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
 
-            return val;
+            return activity;
         }
     }
 }

@@ -29,7 +29,7 @@ public class GoogleCalendarPlugin
         var labels = new TranslationLabels { Translator = translator };
         var timelineFactory = new TimelineFactory
         {
-            TimelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, labels.GetFirstLabel).WithAllowMultipleInstances(true)
+            TimelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, labels.GetNameLabel).WithAllowMultipleInstances(true)
         };
 
         timelineTypeRegistry.RegisterTimeline(timelineFactory.TimelineType);
@@ -37,30 +37,25 @@ public class GoogleCalendarPlugin
         timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName,
             DelegateCache.SingleGroupFactory ??= DelegateCache.Instance.CreateSingleGroupActivity);
 
-        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, labels.GetFirstLabel, 7)
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, labels.GetNameLabel, 7)
             .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
-            .WithGetDescription(labels.GetSecondLabel));
+            .WithGetDescription(labels.GetDescriptionLabel));
         sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
         sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
         sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
     }
 
-    [Serializable]
     private sealed class DelegateCache
     {
         public static readonly DelegateCache Instance = new();
 
-        public static Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> DisplayNameSelector;
+        public static Func<Timeline, string> DisplayNameSelector;
 
         public static Func<SingleGroupActivity> SingleGroupFactory;
 
-        public DelegateCache()
+        internal string GetDisplayName(Timeline a)
         {
-        }
-
-        internal string GetDisplayName(Finkit.ManicTime.Plugins.Timelines.Timeline a)
-        {
-            return a.TimelineType.GetDefaultDisplayName.Invoke();
+            return a.TimelineType.GetDefaultDisplayName();
         }
 
         internal SingleGroupActivity CreateSingleGroupActivity()
@@ -73,17 +68,17 @@ public class GoogleCalendarPlugin
     {
         public ITranslator Translator;
 
-        internal string GetFirstLabel()
+        internal string GetNameLabel()
         {
             return Translator.GetTranslation(NameTranslationKey);
         }
 
-        internal string GetSecondLabel()
+        internal string GetDescriptionLabel()
         {
             return Translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.ImportCalendars.Title");
         }
 
-        internal string GetThirdLabel()
+        internal string GetUnassignedActivitiesLabel()
         {
             return Translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.UnassignedActivities");
         }
@@ -95,17 +90,10 @@ public class GoogleCalendarPlugin
 
         internal GoogleCalendarTimeline CreateTimeline()
         {
-            var val = this.TimelineType;
-            string value = SourceTypeName;
             var defaultDisplayName = ClientPlugins.Timelines.GoogleCalendar.Localization.GoogleCalendar.ProjectType;
-            var func = DelegateCache.DisplayNameSelector;
-            if (func == null)
-            {
-                func = (DelegateCache.DisplayNameSelector =
-                    new Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string>(DelegateCache.Instance.GetDisplayName));
-            }
+            var getDisplayName = DelegateCache.DisplayNameSelector ??= DelegateCache.Instance.GetDisplayName;
 
-            return new GoogleCalendarTimeline(val, value, defaultDisplayName, func);
+            return new GoogleCalendarTimeline(this.TimelineType, SourceTypeName, defaultDisplayName, getDisplayName);
         }
     }
 }

@@ -11,10 +11,9 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
 
     public void ConfigureServices(IServiceCollection services)
     {
-        ServiceCollectionServiceExtensions.AddSingleton<GoogleCalendarService>(services,
-            new GoogleCalendarService(this._pluginContext.ContentDir));
-        ServiceCollectionServiceExtensions.AddSingleton<GoogleCalendarDayViewLoader>(services);
-        ServiceCollectionServiceExtensions.AddSingleton<GoogleCalendarImporter>(services);
-        ServiceCollectionServiceExtensions.AddSingleton<GoogleCalendarActivityFetcher>(services);
+        services.AddSingleton(new GoogleCalendarService(this._pluginContext.ContentDir));
+        services.AddSingleton<GoogleCalendarDayViewLoader>();
+        services.AddSingleton<GoogleCalendarImporter>();
+        services.AddSingleton<GoogleCalendarActivityFetcher>();
     }
 }

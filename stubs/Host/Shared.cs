@@ -10,7 +10,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
     {
         public TimeSpan DayStartShift { get; set; }
 
-        public AppSettingsSnapshot GetSnapshot(string profile = null, bool reload = false) => new(DayStartShift);
+        public AppSettingsSnapshot GetSnapshot() => new(DayStartShift);
     }
 
     public class AppSettingsSnapshot(TimeSpan dayStartShift)

@@ -26,7 +26,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 isChecked = value;
                 OnPropertyChanged(nameof(IsChecked));
-                return;
             }
         }
 
@@ -41,7 +40,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 id = value;
                 OnPropertyChanged(nameof(Id));
-                return;
             }
         }
 
@@ -56,7 +54,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 summary = value;
                 OnPropertyChanged(nameof(Summary));
-                return;
             }
         }
 
@@ -73,7 +70,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 backgroundColor = value;
                 OnPropertyChanged(nameof(BackgroundColor));
-                return;
             }
         }
 
@@ -88,7 +84,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 description = value;
                 OnPropertyChanged(nameof(Description));
-                return;
             }
         }
 
