@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(delegate
             {
-                foreach (var timeline in timelinesWithTimestamps.Keys.Select(t => t))
+                foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
                     try
                     {

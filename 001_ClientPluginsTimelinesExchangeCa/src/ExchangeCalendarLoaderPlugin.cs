@@ -32,24 +32,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel,
             ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
         {
-            var timeLineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"))
+            var timeLineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(SourceTypeNameTranslation))
                 .WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimeline(timeLineType);
-            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>("ManicTime/ExchangeCalendar",
-                () => new ExchangeCalendarTimeline(timeLineType, "ManicTime.Plugin.ExchangeCalendar.Name",
+            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                () => new ExchangeCalendarTimeline(timeLineType, SourceTypeNameTranslation,
                     "Exchange Calendar", timeline => timeline.TimelineType.GetDefaultDisplayName()));
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar",
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 () => new SingleGroupActivity());
 
-            sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar",
-                    () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"), 5)
+            sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName,
+                    () => translator.GetTranslation(SourceTypeNameTranslation), 5)
                 .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
                 .WithIcon32Path("/Resources/Images/ExchangeCalendar.ico")
                 .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description")));
-            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
-            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
         }
     }
 }

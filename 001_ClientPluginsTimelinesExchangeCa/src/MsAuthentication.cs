@@ -37,16 +37,16 @@ public class Office365Authentication
 
 	public async Task AuthenticateAsync(CancellationToken cancellationToken)
 	{
-		var builder = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
+		var app = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
 			.WithAuthority(AadAuthorityAudience.AzureAdMultipleOrgs, true)
-			.WithRedirectUri("http://localhost")
+			.WithRedirectUri(AuthenticationConstants.ReplyUri)
 			.Build();
 
 		// Save the cache after change.
-		builder.UserTokenCache.SetAfterAccess(SaveTokenCache);
+		app.UserTokenCache.SetAfterAccess(SaveTokenCache);
 
 		// Make an interactive token request to authenticate the user
-		AuthenticationResult result = await builder.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
+		AuthenticationResult result = await app.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
 			.ExecuteAsync(cancellationToken);
 
 		// Set global credentials.
@@ -65,16 +65,15 @@ public class Office365Authentication
 				return;
 			}
 
-			var _pca = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithRedirectUri("http://localhost").Build();
-			_pca.UserTokenCache.SetBeforeAccess(LoadTokenCache);
-			var accounts = await _pca.GetAccountsAsync().ConfigureAwait(false);
+			var pca = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
+			pca.UserTokenCache.SetBeforeAccess(LoadTokenCache);
+			var accounts = await pca.GetAccountsAsync().ConfigureAwait(false);
 			var firstAccount = accounts.FirstOrDefault();
-			_pca.UserTokenCache.SetAfterAccess(SaveTokenCache);
-			AuthenticationResult result = await _pca
+			pca.UserTokenCache.SetAfterAccess(SaveTokenCache);
+			AuthenticationResult result = await pca
 				.AcquireTokenSilent(AuthenticationConstants.GraphScopes, firstAccount)
 				.ExecuteAsync();
 			_globalCredentials.SetGlobalCredentials(result, _deSerializedCache, CacheFormat);
-			_pca = null;
 		}
 		catch (MsalUiRequiredException ex)
 		{

@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService calendarService;
-        private bool session;
+        private bool isEditing;
         private string updateInterval;
         private string title;
         private bool connectionStatusVisible;
@@ -215,7 +215,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     this.credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
                 }
 
-                this.session = true;
+                this.isEditing = true;
                 TestConnection();
 
                 TestConnectionCommand.CanExecute = false;
@@ -235,7 +235,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ShowCancelButton = true;
 
                 cancellationTokenSource = new CancellationTokenSource();
-                await this.authentication.RefreshTokenSilentlyAsync(session != true, cancellationTokenSource.Token).ConfigureAwait(false);
+                await this.authentication.RefreshTokenSilentlyAsync(isEditing != true, cancellationTokenSource.Token).ConfigureAwait(false);
 
                 await FillCalendarListAsync().ConfigureAwait(false);
 
