@@ -49,7 +49,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 var session = Invoke(outlook, "Session", BindingFlags.GetProperty);
 
-                var categories = new List<Activity>();
+                var activities = new List<Activity>();
                 var categoriesList = new OutlookGroups();
 
                 var mapiNamespace = Invoke(outlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
@@ -193,7 +193,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 timelineActivity.EndTime = to < itemEnd ? to : itemEnd;
                             }
 
-                            categories.Add(timelineActivity);
+                            activities.Add(timelineActivity);
                         }
 
                         Marshal.ReleaseComObject(item);
@@ -206,7 +206,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 Marshal.ReleaseComObject(mapiNamespace);
                 Marshal.ReleaseComObject(session);
 
-                return categories.ToArray();
+                return activities.ToArray();
             }
             finally
             {
