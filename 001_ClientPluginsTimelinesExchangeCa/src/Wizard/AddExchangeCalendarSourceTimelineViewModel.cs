@@ -384,7 +384,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             return State.EditedTimeline != null
                 ? ((ExchangeCalendarTimeline)State.EditedTimeline).Color
-                : unchecked((int)ColorHelper.RgbValuesToColor(66, 133, 64));
+                : ColorHelper.RgbValuesToColor(66, 133, 64);
         }
     }
 }
